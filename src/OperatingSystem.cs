@@ -522,6 +522,11 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder {
         /// Windows OSes supported in the V2 Cabinet Catalog
         /// </summary>
         V2CatalogOSes = 68679894317367296,
+        
+        /// <summary>
+        /// Windows OSes supported in the V1 Cabinet Catalog
+        /// </summary>
+        V1CatalogOSes = 32767,
     }
     
     /// <summary>
