@@ -22,7 +22,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
         /// output must use the same case and format. Any edit to the XML needs this value changed
         /// with it.
         /// </summary>
-        private const string DataFileExpectedSha1HashValue = "66d3f83cd1b8dd18cd704ed941042f382b6227ef";
+        private const string DataFileExpectedSha1HashValue = "ce2c72e1c0a9e9399744f1f0a5a1fe13c686c0b9";
 
         private static string dataFilePath = null;
 
