@@ -742,6 +742,10 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
         /// </remarks>
         public Dictionary<string, string> GetFileToSignatureAttributeMap(string driverFolderPath)
         {
+            if (this._status != DriverPackageStatus.DriverInfsProcessed)
+            {
+                this.PrepareDriverPackage();
+            }
             XmlNodeList testSignabilityFilesNodes = _driverPackageXml.SelectNodes(Constants.XPathFilesNodeWithSigAttr);
             var fileMap = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
@@ -1095,9 +1099,10 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                 string[] filesToProcess = Directory.GetFiles(directories[pathCount], "*");
                 for (int count = 0; count < filesToProcess.Length; count++)
                 {
-                    // Normalize path for case sensitive comparisons later
-                    filesToProcess[count] = filesToProcess[count].ToLowerInvariant();
-                    FileInfo sourceFile = new FileInfo(filesToProcess[count]);
+                    // Normalize path for case sensitive comparisons later; the file itself is
+                    // still read through its own path, as a case-sensitive file system needs.
+                    FileInfo sourceFile = new FileInfo(filesToProcess[count].ToLowerInvariant());
+                    long sourceLength = new FileInfo(filesToProcess[count]).Length;
                     string eventText;
                     if (cabinetFileName.Length > 0)
                     {
@@ -1122,7 +1127,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                     attribute.Value = fileId;
                     fileNode.Attributes.Append(attribute);
                     attribute = this._driverPackageXml.CreateAttribute("size");
-                    attribute.Value = sourceFile.Length.ToString(CultureInfo.InvariantCulture);
+                    attribute.Value = sourceLength.ToString(CultureInfo.InvariantCulture);
                     fileNode.Attributes.Append(attribute);
                     attribute = this._driverPackageXml.CreateAttribute("name");
                     attribute.Value = sourceFile.Name;
@@ -1198,7 +1203,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                             DriverPackageInfo.CopyAndExpand(filesToProcess[count], this._cachePath + fileId);
                             // expandedSize is recorded only when a non-empty source expands to an
                             // empty file. Its presence marks that case.
-                            if (sourceFile.Length > 0)
+                            if (sourceLength > 0)
                             {
                                 FileInfo expandedFile = new FileInfo(this._cachePath + fileId);
                                 if (expandedFile.Length == 0)
