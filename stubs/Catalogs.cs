@@ -160,13 +160,18 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.Catalogs
             }
         }
 
-        private static void WriteNameValue(AsnWriter writer, CatalogAttributeInfo attribute)
+        private static void WriteAttribute(AsnWriter writer, CatalogAttributeInfo attribute)
         {
             using (writer.PushSequence())
             {
-                writer.WriteCharacterString(UniversalTagNumber.UTF8String, attribute.Id);
-                writer.WriteInteger(attribute.Flags);
-                writer.WriteOctetString(Encoding.Unicode.GetBytes(attribute.Value + "\0"));
+                writer.WriteObjectIdentifier(NameValueOid);
+                using (writer.PushSetOf())
+                using (writer.PushSequence())
+                {
+                    writer.WriteCharacterString(UniversalTagNumber.UTF8String, attribute.Id);
+                    writer.WriteInteger(attribute.Flags);
+                    writer.WriteOctetString(Encoding.Unicode.GetBytes(attribute.Value + "\0"));
+                }
             }
         }
 
@@ -193,13 +198,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.Catalogs
                 {
                     foreach (CatalogAttributeInfo attribute in this.Attributes)
                     {
-                        AsnWriter value = new AsnWriter(AsnEncodingRules.DER);
-                        WriteNameValue(value, attribute);
-                        using (writer.PushSequence())
-                        {
-                            writer.WriteObjectIdentifier(NameValueOid);
-                            writer.WriteOctetString(value.Encode());
-                        }
+                        WriteAttribute(writer, attribute);
                     }
                 }
             }
@@ -220,14 +219,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.Catalogs
                 {
                     foreach (CatalogAttributeInfo attribute in file.Attributes)
                     {
-                        using (writer.PushSequence())
-                        {
-                            writer.WriteObjectIdentifier(NameValueOid);
-                            using (writer.PushSetOf())
-                            {
-                                WriteNameValue(writer, attribute);
-                            }
-                        }
+                        WriteAttribute(writer, attribute);
                     }
                     using (writer.PushSequence())
                     {
