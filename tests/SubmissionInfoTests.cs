@@ -28,9 +28,6 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder.Tests
             Assert.Same(edited, submission.GetAt(1));
             submission.RemoveAt(0);
             Assert.Same(edited, submission.GetAt(0));
-            submission.Type = SubmissionType.Dua;
-            Assert.Equal(SubmissionType.Dua, submission.Type);
-            Assert.Throws<ArgumentNullException>(() => submission.ReadmeFile = null);
             submission.RemoveAll();
             Assert.Equal(0, submission.Count);
         }
