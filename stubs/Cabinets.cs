@@ -125,12 +125,13 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.Cabinets
                     Directory.CreateDirectory(Path.GetDirectoryName(staged));
                     File.Copy(files[i], staged);
                     status.CurrentFileName = names[i];
-                    status.FileBytesProcessed += new FileInfo(staged).Length;
+                    status.FileBytesProcessed += new FileInfo(files[i]).Length;
                     if (callback != null)
                     {
                         callback(status, context);
                     }
                 }
+
                 Directory.CreateDirectory(Path.Combine(stage, "in"));
                 string cab = Path.Combine(stage, "out.cab");
                 if (RunGcab(Path.Combine(stage, "in"), "-c -z", cab, names) != 0)
