@@ -61,12 +61,8 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder.Tests
             }
 
             using (Workspace work = new Workspace())
-            using (DriverPackageInfo package = new DriverPackageInfo(work.Driver("pkg", inf), OperatingSystems.Windows_v100_X64))
             {
-                List<string> errors;
-                List<string> warnings;
-                Assert.False(package.TestSignability(out errors, out warnings));
-                Assert.StartsWith(error, Assert.Single(errors));
+                Assert.StartsWith(error, Single(work.Driver("pkg", inf)));
             }
         }
 
@@ -84,11 +80,11 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder.Tests
 
                 string empty = work.Driver("empty");
                 File.WriteAllText(Path.Combine(empty, "sample.sys"), string.Empty);
-                Assert.Equal("22.9.2: File (/sample.sys) copied by an INF must not be zero bytes.", Single(work, empty));
+                Assert.Equal("22.9.2: File (/sample.sys) copied by an INF must not be zero bytes.", Single(empty));
 
                 string nested = Path.Combine(work.Root, "nested");
                 Directory.Move(work.Driver("nested.in"), Path.Combine(Directory.CreateDirectory(nested).FullName, "sub"));
-                Assert.StartsWith("No installation INF found in the root path", Single(work, nested));
+                Assert.StartsWith("No installation INF found in the root path", Single(nested));
             }
         }
 
@@ -207,23 +203,18 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder.Tests
                 File.WriteAllText(Path.Combine(package, file), "extra");
             }
 
-            using (DriverPackageInfo driver = new DriverPackageInfo(package, OperatingSystems.Windows_v100_X64))
-            {
-                List<string> errors;
-                List<string> warnings;
-                driver.TestSignability(out errors, out warnings);
-                return Assert.Single(error ? errors : warnings);
-            }
+            return Single(package, error);
         }
 
-        private static string Single(Workspace work, string package)
+        private static string Single(string package, bool error = true)
         {
             using (DriverPackageInfo driver = new DriverPackageInfo(package, OperatingSystems.Windows_v100_X64))
             {
                 List<string> errors;
                 List<string> warnings;
-                Assert.False(driver.TestSignability(out errors, out warnings));
-                return Assert.Single(errors);
+                bool passed = driver.TestSignability(out errors, out warnings);
+                Assert.Equal(errors.Count == 0, passed);
+                return Assert.Single(error ? errors : warnings);
             }
         }
 
