@@ -1,11 +1,11 @@
 // Stand-in for the cabinet library, which wraps the Windows cabinet API that this machine lacks.
-// It hands the work to Debian's gcab: every cabinet is made, listed and unpacked by gcab in a
-// fresh temporary folder, and files reach that folder through the framework's own file calls, so
-// that the library's Windows-style and lowercased paths resolve as they do for the rest of it.
-// Only the members that the library calls are here.
+// It hands the work to Debian's gcab, with the library's Windows-style backslashes turned into
+// slashes; gcab's verbose output reports each file as it goes into a cabinet. Only the members
+// that the library calls are here.
 namespace Microsoft.UniversalStore.HardwareWorkflow.Cabinets
 {
     using System;
+    using System.Collections.Generic;
     using System.Diagnostics;
     using System.IO;
     using System.Linq;
@@ -71,7 +71,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.Cabinets
         /// </summary>
         public bool IsValid()
         {
-            return this.WithCopy((cab, work) => RunGcab(null, "-t", cab) == 0);
+            return RunGcab(null, null, "-t", this.RealPath) == 0;
         }
 
         /// <summary>
@@ -113,93 +113,78 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.Cabinets
         public void CompressDirectory(string folder, bool includeSubfolders, CabinetCompressionLevel level, CabinetStatusCallback callback, object context)
         {
             string root = folder.Replace('\\', '/').TrimEnd('/');
-            string[] files = Directory.GetFiles(folder, "*", includeSubfolders ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
-            string[] names = files.Select(f => f.Replace('\\', '/').Substring(root.Length).TrimStart('/')).ToArray();
-            CabinetStatus status = new CabinetStatus { TotalFileBytes = files.Sum(f => new FileInfo(f).Length) };
-            string stage = NewTempFolder();
-            try
+            Dictionary<string, long> sizes = Directory.GetFiles(root, "*", includeSubfolders ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly)
+                .ToDictionary(f => f.Substring(root.Length + 1), f => new FileInfo(f).Length);
+            CabinetStatus status = new CabinetStatus { TotalFileBytes = sizes.Values.Sum() };
+            Action<string> added = name =>
             {
-                for (int i = 0; i < files.Length; i++)
+                status.CurrentFileName = name;
+                status.FileBytesProcessed += sizes[name];
+                if (callback != null)
                 {
-                    string staged = Path.Combine(stage, "in", names[i]);
-                    Directory.CreateDirectory(Path.GetDirectoryName(staged));
-                    File.Copy(files[i], staged);
-                    status.CurrentFileName = names[i];
-                    status.FileBytesProcessed += new FileInfo(files[i]).Length;
-                    if (callback != null)
-                    {
-                        callback(status, context);
-                    }
+                    callback(status, context);
                 }
-
-                Directory.CreateDirectory(Path.Combine(stage, "in"));
-                string cab = Path.Combine(stage, "out.cab");
-                if (RunGcab(Path.Combine(stage, "in"), "-c -z", cab, names) != 0)
-                {
-                    throw new IOException("gcab could not make the cabinet " + this._path);
-                }
-                File.Copy(cab, this._path, true);
-            }
-            finally
+            };
+            if (RunGcab(root, added, new[] { "-c", "-z", "-v", this.RealPath }.Concat(sizes.Keys).ToArray()) != 0)
             {
-                Directory.Delete(stage, true);
+                throw new IOException("gcab could not make the cabinet " + this._path);
             }
         }
 
-        private static string NewTempFolder()
+        private string RealPath
         {
-            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cab-" + Guid.NewGuid().ToString("N"))).FullName;
+            get { return Path.GetFullPath(this._path.Replace('\\', '/')); }
         }
 
-        private static int RunGcab(string workingDirectory, string options, string cab, params string[] names)
+        /// <summary>
+        /// Runs gcab and returns its exit code; each line it prints goes to onLine.
+        /// </summary>
+        private static int RunGcab(string workingDirectory, Action<string> onLine, params string[] arguments)
         {
             ProcessStartInfo start = new ProcessStartInfo("gcab")
             {
-                Arguments = options + " " + string.Join(" ", new[] { cab }.Concat(names).Select(a => "\"" + a + "\"")),
+                Arguments = string.Join(" ", arguments.Select(a => "\"" + a + "\"")),
                 UseShellExecute = false,
                 RedirectStandardError = true,
                 RedirectStandardOutput = true,
+                WorkingDirectory = workingDirectory ?? Environment.CurrentDirectory,
             };
-            if (workingDirectory != null)
-            {
-                start.WorkingDirectory = workingDirectory;
-            }
             using (Process process = Process.Start(start))
             {
-                process.StandardOutput.ReadToEnd();
+                string line;
+                while ((line = process.StandardOutput.ReadLine()) != null)
+                {
+                    if (onLine != null)
+                    {
+                        onLine(line);
+                    }
+                }
+
                 process.StandardError.ReadToEnd();
                 process.WaitForExit();
                 return process.ExitCode;
             }
         }
 
-        private T WithCopy<T>(Func<string, string, T> action)
-        {
-            string folder = NewTempFolder();
-            try
-            {
-                string cab = Path.Combine(folder, "in.cab");
-                File.Copy(this._path, cab);
-                return action(cab, folder);
-            }
-            finally
-            {
-                Directory.Delete(folder, true);
-            }
-        }
-
+        /// <summary>
+        /// Unpacks the cabinet into a temporary folder, hands its files to action, then deletes it.
+        /// </summary>
         private void Unpack(Action<string, string[]> action)
         {
-            this.WithCopy((cab, work) =>
+            string output = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cab-" + Guid.NewGuid().ToString("N"))).FullName;
+            try
             {
-                string output = Directory.CreateDirectory(Path.Combine(work, "out")).FullName;
-                if (RunGcab(null, "-x -C \"" + output + "\"", cab) != 0)
+                if (RunGcab(null, null, "-x", "-C", output, this.RealPath) != 0)
                 {
                     throw new IOException(this._path + " could not be unpacked.");
                 }
+
                 action(output, Directory.GetFiles(output, "*", SearchOption.AllDirectories));
-                return true;
-            });
+            }
+            finally
+            {
+                Directory.Delete(output, true);
+            }
         }
     }
 }
