@@ -109,6 +109,19 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.Catalogs
         public Collection<CatalogFileInfo> Files { get; private set; }
 
         /// <summary>
+        /// Gets whether members are hashed with SHA-256 rather than SHA-1.
+        /// </summary>
+        private bool IsVersion2
+        {
+            get { return this._version == CatalogVersion.Version2; }
+        }
+
+        private string HashOid
+        {
+            get { return this.IsVersion2 ? Sha256Oid : Sha1Oid; }
+        }
+
+        /// <summary>
         /// Starts a catalog that Close writes at path.
         /// </summary>
         public static CatalogInfo Create(string path, CatalogVersion version)
@@ -121,8 +134,6 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.Catalogs
         /// </summary>
         public void Close()
         {
-            bool sha256 = this._version == CatalogVersion.Version2;
-            string hashOid = sha256 ? Sha256Oid : Sha1Oid;
             AsnWriter writer = new AsnWriter(AsnEncodingRules.DER);
             using (writer.PushSequence())
             {
@@ -133,14 +144,14 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.Catalogs
                     writer.WriteInteger(1);
                     using (writer.PushSetOf())
                     {
-                        WriteAlgorithm(writer, hashOid);
+                        WriteAlgorithm(writer, this.HashOid);
                     }
                     using (writer.PushSequence())
                     {
                         writer.WriteObjectIdentifier(CertificateTrustListOid);
                         using (writer.PushSequence(new Asn1Tag(TagClass.ContextSpecific, 0, true)))
                         {
-                            this.WriteTrustList(writer, sha256, hashOid);
+                            this.WriteTrustList(writer);
                         }
                     }
                     using (writer.PushSetOf())
@@ -175,7 +186,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.Catalogs
             }
         }
 
-        private void WriteTrustList(AsnWriter writer, bool sha256, string hashOid)
+        private void WriteTrustList(AsnWriter writer)
         {
             using (writer.PushSequence())
             {
@@ -185,12 +196,12 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.Catalogs
                 }
                 writer.WriteOctetString(Guid.NewGuid().ToByteArray());
                 writer.WriteUtcTime(DateTimeOffset.UtcNow);
-                WriteAlgorithm(writer, sha256 ? CatalogMemberList2Oid : CatalogMemberListOid);
+                WriteAlgorithm(writer, this.IsVersion2 ? CatalogMemberList2Oid : CatalogMemberListOid);
                 using (writer.PushSequence())
                 {
                     foreach (CatalogFileInfo file in this.Files)
                     {
-                        this.WriteMember(writer, file, sha256, hashOid);
+                        this.WriteMember(writer, file);
                     }
                 }
                 using (writer.PushSequence(new Asn1Tag(TagClass.ContextSpecific, 0, true)))
@@ -204,10 +215,10 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.Catalogs
             }
         }
 
-        private void WriteMember(AsnWriter writer, CatalogFileInfo file, bool sha256, string hashOid)
+        private void WriteMember(AsnWriter writer, CatalogFileInfo file)
         {
             byte[] hash;
-            using (HashAlgorithm hasher = sha256 ? (HashAlgorithm)SHA256.Create() : SHA1.Create())
+            using (HashAlgorithm hasher = this.IsVersion2 ? (HashAlgorithm)SHA256.Create() : SHA1.Create())
             using (FileStream stream = File.OpenRead(file.FilePath))
             {
                 hash = hasher.ComputeHash(stream);
@@ -242,7 +253,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.Catalogs
                             }
                             using (writer.PushSequence())
                             {
-                                WriteAlgorithm(writer, hashOid);
+                                WriteAlgorithm(writer, this.HashOid);
                                 writer.WriteOctetString(hash);
                             }
                         }
