@@ -1245,7 +1245,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                     string xmlString;
                     // Only INFs recognised as driver INFs get an inf subtree. Others stay plain
                     // file nodes.
-                    if (DriverInfInfo.IsDriverInf(infFile, out xmlString))
+                    if (DriverInfInfo.IsDriverInf(this._cachePath + fileNodes[infFileCount].Attributes["id"].Value, out xmlString))
                     {
                         // If the file is a driver INF then append the XML node tree to the document
                         fileNodes[infFileCount].InnerXml = xmlString;

@@ -85,6 +85,12 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder.Tests
                 string nested = Path.Combine(work.Root, "nested");
                 Directory.Move(work.Driver("nested.in"), Path.Combine(Directory.CreateDirectory(nested).FullName, "sub"));
                 Assert.StartsWith("No installation INF found in the root path", Single(nested));
+
+                // An INF in a subfolder named with capitals is read and its rule error reported.
+                string upper = work.Driver("upper");
+                work.Write(Path.Combine("upper", "X64", "sample.sys"), "MZ driver image");
+                work.Write(Path.Combine("upper", "X64", "Second.inf"), Workspace.Inf.Replace("06/15/2023", "06/15/2099"));
+                Assert.StartsWith("22.9.7: DriverVer set to a date in the future (postdated DriverVer not allowed) in upper/x64/second.inf", Single(upper));
             }
         }
 
