@@ -604,9 +604,9 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                     {
                         for (Int32 i = 1; i < manufacturerSection.ChildNodes.Count; i++)
                         {
-                            // This is a prefix match, so an "ntarm64" decoration also counts for
-                            // 32-bit ARM.
-                            if (manufacturerSection.ChildNodes[i].InnerText.StartsWith("ntarm", StringComparison.OrdinalIgnoreCase))
+                            // Looks for ntarm, but not ntarm64, which is the 64-bit ARM decoration
+                            if (manufacturerSection.ChildNodes[i].InnerText.StartsWith("ntarm", StringComparison.OrdinalIgnoreCase) &&
+                                !manufacturerSection.ChildNodes[i].InnerText.StartsWith("ntarm64", StringComparison.OrdinalIgnoreCase))
                             {
                                 osHandled = true;
                                 break;

@@ -36,6 +36,13 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder.Tests
                 package.OperatingSystems = OperatingSystems.Windows_v100_X64 | OperatingSystems.Windows_v100_ARM64_RS3;
                 Assert.False(package.TestSignability(out errors, out warnings));
                 Assert.Equal(new[] { "pkg/sample.inf does not have NTARM64 decorated model sections.", "pkg/sample.inf does not have NTARM64 decorated model sections." }, errors);
+
+                // An NTarm64 decoration does not serve 32-bit ARM.
+                using (DriverPackageInfo arm = new DriverPackageInfo(work.Driver("arm", Workspace.Inf.Replace("NTamd64", "NTarm64")), OperatingSystems.Windows_v63_ARM))
+                {
+                    Assert.False(arm.TestSignability(out errors, out warnings));
+                    Assert.Equal(new[] { "arm/sample.inf does not have NTARM decorated model sections." }, errors);
+                }
             }
         }
 
