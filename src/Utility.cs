@@ -66,10 +66,10 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
             // FileShare.Read lets other readers open the file while it is being hashed; the
             // 8192-byte buffer only affects read size.
             using (FileStream stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, 8192))
+            using (HashAlgorithm hasher = GetHasher(hashType))
             {
                 StringBuilder sb = new StringBuilder();
-                // The hash algorithm instance is never disposed here.
-                byte[] hash = GetHasher(hashType).ComputeHash(stream);
+                byte[] hash = hasher.ComputeHash(stream);
                 foreach (byte b in hash)
                 {
                     // Two lowercase hex digits per byte, so a SHA1 result is always 40 characters
