@@ -901,8 +901,9 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                 process.StartInfo.UseShellExecute = false;
                 process.StartInfo.RedirectStandardOutput = true;
                 process.Start();
-                process.WaitForExit();
+                // The output is read before waiting, so a full pipe cannot stall expand.exe.
                 string standardOut = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
                 //if standard out asks for destination directory we have to exit.
                 // example: Destination directory required for a multi-file cab (...).
                 if (standardOut.ToUpper().Contains("DESTINATION DIRECTORY REQUIRED FOR A MULTI-FILE CAB"))
