@@ -785,16 +785,17 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                 // validate DRMLEVEL, since this is the only attr validated by signability
                 if (name.Attr == SignatureAttributes.DRM)
                 {
-                    // This reads the first field of the first item. If the section has no
-                    // item/field, this is null and the next check throws.
+                    // This reads the first field of the first item. A section with no item/field
+                    // gives an empty level, which is reported as invalid.
                     XmlNode sectionField = signatureAttributeNode.SelectSingleNode("item/field");
+                    String drmLevel = sectionField == null ? String.Empty : sectionField.InnerText;
                     // This flag is true when any Windows 7 or later OS is present. In that case
                     // only "1300" is accepted, and otherwise "1200" or "1300" is accepted. The
                     // comparison is ordinal, so " 1300" with a space fails.
                     Boolean submissionOsSupportsWindows10 = OSUtility.ContainsAny(operatingSystems, OperatingSystems.AllWindows7AndAbove);
 
                     // DRMLEVEL 1300 is required on Windows 7 onwards, 1200 or 1300 is accepted below.
-                    if ((string.Equals(sectionField.InnerText, "1300") && submissionOsSupportsWindows10) || ((string.Equals(sectionField.InnerText, "1200") || string.Equals(sectionField.InnerText, "1300")) && (!submissionOsSupportsWindows10)))
+                    if ((string.Equals(drmLevel, "1300") && submissionOsSupportsWindows10) || ((string.Equals(drmLevel, "1200") || string.Equals(drmLevel, "1300")) && (!submissionOsSupportsWindows10)))
                     {
 
                         // all good
@@ -802,7 +803,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                     else
                     {
                         errors.Add(String.Format(CultureInfo.InvariantCulture,
-                                "Invalid drmlevel of {0} (must be either 1300 for Windows7/Server2008R2 and above or 1200 for any OS below Windows7/Server2008R2 )", sectionField.InnerText));
+                                "Invalid drmlevel of {0} (must be either 1300 for Windows7/Server2008R2 and above or 1200 for any OS below Windows7/Server2008R2 )", drmLevel));
                     }
                 }
             }
@@ -857,10 +858,10 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                 // "petrust.cat" gives "petrust.ca_". An empty key would throw here.
                 string colorFileName = string.Format("{0}_", fileName.Substring(0, fileName.Length - 1));
 
-                // The key is placed into the XPath without escaping, so a key containing a quote
-                // breaks the query. The path is absolute, so the query starts from the document
-                // root.
-                if (rootNode.SelectNodes(string.Format("{0}[@name = '{1}' or @name = '{2}']", "/driverPackage/file", fileName, colorFileName)).Count == 0)
+                // The names are compared here rather than placed into the XPath, so a key holding a
+                // quote is still read as a name. The path is absolute, so the query starts from the
+                // document root.
+                if (!rootNode.SelectNodes("/driverPackage/file").Cast<XmlElement>().Any(file => file.GetAttribute("name") == fileName || file.GetAttribute("name") == colorFileName))
                 {
                     errors.Add(String.Format(CultureInfo.InvariantCulture,
                         "Filename '{0}' in [signatureattributes] section of file '{1}' was not found in driver package",
