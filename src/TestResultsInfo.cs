@@ -246,29 +246,29 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
             // different files can't collide; the finally block removes it on every exit path.
             string tempPath = Utility.CreateTempPath();
 
-            CabinetInfo cpkFile = new CabinetInfo(filePath);
-
-            if (!cpkFile.Exists)
-            {
-                throw new FileNotFoundException(filePath + " doesn't exist.");
-            }
-
-            if (!cpkFile.IsValid())
-            {
-                throw new SubmissionBuilderException(ErrorCode.CorruptCpkFile, filePath + " is not a valid .cpk file.");
-            }
-
-            // tempPath ends with a separator from CreateTempPath, so plain concatenation yields a
-            // file inside that folder.
-            cpkFile.ExtractFile("SubmissionInfo.xml", tempPath + "SubmissionInfo.xml");
-
-            if (!File.Exists(tempPath + "SubmissionInfo.xml"))
-            {
-                throw new SubmissionBuilderException(ErrorCode.CorruptCpkFile, filePath + " file doesn't have SubmissionInfo.xml.");
-            }
-
             try
             {
+                CabinetInfo cpkFile = new CabinetInfo(filePath);
+
+                if (!cpkFile.Exists)
+                {
+                    throw new FileNotFoundException(filePath + " doesn't exist.");
+                }
+
+                if (!cpkFile.IsValid())
+                {
+                    throw new SubmissionBuilderException(ErrorCode.CorruptCpkFile, filePath + " is not a valid .cpk file.");
+                }
+
+                // tempPath ends with a separator from CreateTempPath, so plain concatenation yields
+                // a file inside that folder.
+                cpkFile.ExtractFile("SubmissionInfo.xml", tempPath + "SubmissionInfo.xml");
+
+                if (!File.Exists(tempPath + "SubmissionInfo.xml"))
+                {
+                    throw new SubmissionBuilderException(ErrorCode.CorruptCpkFile, filePath + " file doesn't have SubmissionInfo.xml.");
+                }
+
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.Load(tempPath + "SubmissionInfo.xml");
                 XmlNode node;
@@ -874,8 +874,8 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
         /// <returns>true if driver locales are same; otherwise, false.</returns>
         internal bool SameDriverLocales(TestResultsInfo testResults)
         {
-            // Compares the locales as sets of the same size; with duplicate entries, two lists can
-            // count as equal without holding the same values.
+            // Compares the locales as sets of the same size, looking each way, so the result does
+            // not depend on which list holds a duplicate.
             if (DriverLocales.Count != testResults.DriverLocales.Count)
             {
                 return false;
@@ -883,7 +883,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
 
             for (int i = 0; i < testResults.DriverLocales.Count; i++)
             {
-                if (!DriverLocales.Contains(testResults.DriverLocales[i]))
+                if (!DriverLocales.Contains(testResults.DriverLocales[i]) || !testResults.DriverLocales.Contains(DriverLocales[i]))
                 {
                     return false;
                 }
