@@ -389,6 +389,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
         {
             string selectString;
             string logID;
+            int itemCount = _items.Count;
 
             XmlDocument xmlDoc = new XmlDocument();
             // A null resolver keeps the loader from fetching external entities or DTDs named in
@@ -468,8 +469,8 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                             testResultsAdded = true;
 
                             // Entries go through the same consistency checks as manual adds. A
-                            // conflict throws and makes the whole load return false, but entries
-                            // added before it stay in the list.
+                            // conflict throws and makes the whole load return false, and the
+                            // entries added before it are taken out again.
                             this.AddTestResults(tr);
                         }
                     }
@@ -517,6 +518,11 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
             }
             catch (Exception)
             {
+                while (_items.Count > itemCount)
+                {
+                    _items.RemoveAt(itemCount);
+                }
+
                 return false;
             }
 
@@ -539,9 +545,8 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
         /// <param name="context">Context of driver.</param>
         internal void CreateSubmissionPackageProgress(CabinetStatus status, object context)
         {
-            // TotalFileBytes of zero makes percent NaN or infinity, and the int cast then gives an
-            // unspecified value.
-            float percent = ((float)status.FileBytesProcessed / (float)status.TotalFileBytes) * 100;
+            // A file of zero bytes counts as done.
+            float percent = status.TotalFileBytes == 0 ? 100 : ((float)status.FileBytesProcessed / (float)status.TotalFileBytes) * 100;
             string message = "Creating the package: " + status.CurrentFileName + "...";
             SubmissionEventArgs e = new SubmissionEventArgs(0, 100, (int)percent, message);
             if (this.CabbingStatus != null)
@@ -1126,7 +1131,13 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                         else
                         {
                             // Only the first entry for each driver path keeps its package open.
-                            // The cabbing code and down-level testing depend on this.
+                            // The cabbing code and down-level testing depend on this. A package
+                            // left open by an earlier run that failed is closed first.
+                            if (_items[i].Package != null)
+                            {
+                                _items[i].Package.Close();
+                            }
+
                             _items[i].Package = driverPackage;
                         }
 
@@ -1418,11 +1429,11 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                             driverNode.AppendChild(childNode);
 
                             DriverPackageSignabilityTestResults downLevelSignabilityTestResults;
-                            // Down-level testing needs the open package that VerifyDrivers stored.
-                            // Entries whose package was closed there, and runs without
-                            // testDownLevelSignability, get empty results, so all three *Signable
-                            // flags are written as False.
-                            if (testDownLevelSignability && _items[i].Package != null)
+                            // Down-level testing needs the open package that VerifyDrivers stored
+                            // on the first entry with this driver path, which driverId names.
+                            // Runs without testDownLevelSignability get empty results, so all
+                            // three *Signable flags are written as False.
+                            if (testDownLevelSignability && _items[driverId].Package != null)
                             {                                
                                 if (downLevelSignabilityResultsDict.ContainsKey(_items[i].DriverPath))
                                 {
@@ -1436,7 +1447,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                                 // Windows 2000 is always tried. XP x86 and x64 are tried only when
                                 // a matching Vista or 7 target exists and that XP OS was not
                                 // already covered by real test results.
-                                TestSignabilityIfNecessary(downLevelSignabilityTestResults, _items[i].Package, OperatingSystems.Windows2000);
+                                TestSignabilityIfNecessary(downLevelSignabilityTestResults, _items[driverId].Package, OperatingSystems.Windows2000);
                                 
                                 OperatingSystems targetOSes = OperatingSystems.None;
                                 OperatingSystems testedOSes = OperatingSystems.None;
@@ -1469,7 +1480,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                                 if (OSUtility.ContainsAny(targetOSes, OperatingSystems.WindowsVistaX86 | OperatingSystems.Windows7X86) &&
                                     !OSUtility.ContainsAny(testedOSes, OperatingSystems.WindowsXPX86))
                                 {
-                                    TestSignabilityIfNecessary(downLevelSignabilityTestResults, _items[i].Package, OperatingSystems.WindowsXPX86);
+                                    TestSignabilityIfNecessary(downLevelSignabilityTestResults, _items[driverId].Package, OperatingSystems.WindowsXPX86);
                                 }
 
                                 // If driver package targets Vistax64 or 7 X64, and XPx64 was not tested,
@@ -1477,7 +1488,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                                 if (OSUtility.ContainsAny(targetOSes, OperatingSystems.WindowsVistaX64 | OperatingSystems.Windows7X64) &&
                                     !OSUtility.ContainsAny(testedOSes, OperatingSystems.WindowsXPX64))
                                 {
-                                    TestSignabilityIfNecessary(downLevelSignabilityTestResults, _items[i].Package, OperatingSystems.WindowsXPX64);
+                                    TestSignabilityIfNecessary(downLevelSignabilityTestResults, _items[driverId].Package, OperatingSystems.WindowsXPX64);
                                 }
                             }
                             else
