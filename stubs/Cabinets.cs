@@ -151,6 +151,9 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.Cabinets
             };
             using (Process process = Process.Start(start))
             {
+                // Standard error is drained as it comes, so a full pipe cannot stall gcab while
+                // its standard output is read.
+                process.BeginErrorReadLine();
                 string line;
                 while ((line = process.StandardOutput.ReadLine()) != null)
                 {
@@ -160,7 +163,6 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.Cabinets
                     }
                 }
 
-                process.StandardError.ReadToEnd();
                 process.WaitForExit();
                 return process.ExitCode;
             }
