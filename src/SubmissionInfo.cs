@@ -545,7 +545,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
         /// <param name="context">Context of driver.</param>
         internal void CreateSubmissionPackageProgress(CabinetStatus status, object context)
         {
-            // A file of zero bytes counts as done.
+            // A status of zero total bytes has nothing left to pack, so it counts as done.
             float percent = status.TotalFileBytes == 0 ? 100 : ((float)status.FileBytesProcessed / (float)status.TotalFileBytes) * 100;
             string message = "Creating the package: " + status.CurrentFileName + "...";
             SubmissionEventArgs e = new SubmissionEventArgs(0, 100, (int)percent, message);
