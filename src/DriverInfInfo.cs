@@ -44,7 +44,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
 
         private XmlDocument _driverPackageXml;
         private XmlNode _driverInfXml;
-        private DriverInfstringsUtility _stringsUtility;
+        private DriverInfStringsUtility _stringsUtility;
         private ListDictionary _catalogFileNames;
 
         private bool _foundIA64SdfSection;
@@ -209,7 +209,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
 
             // The strings utility must exist before catalog names, models sections and copy lists
             // are resolved below.
-            _stringsUtility = new DriverInfstringsUtility(_driverInfXml);
+            _stringsUtility = new DriverInfStringsUtility(_driverInfXml);
 
             _infRelativePath = _driverInfXml.ParentNode.Attributes["path"].Value;
 
@@ -379,7 +379,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
 
                     // The models section name becomes part of a format string, so its braces are
                     // doubled before "{0}" is added. For example, "a{b}" becomes "a{{b}}{0}".
-                    installSectionNameFormat = EncodeForstringFormat(installSectionName) + "{0}";
+                    installSectionNameFormat = EncodeForStringFormat(installSectionName) + "{0}";
 
                     break;
 
@@ -387,7 +387,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
 
                     // The coinstaller section name puts the platform suffix before
                     // ".coinstallers", as in "<model>.ntamd64.coinstallers".
-                    installSectionNameFormat = EncodeForstringFormat(installSectionName) + "{0}.coinstallers";
+                    installSectionNameFormat = EncodeForStringFormat(installSectionName) + "{0}.coinstallers";
                     
                     break;
 
@@ -402,7 +402,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
             return installSectionNameFormat;
         }
 
-        private static string EncodeForstringFormat(string format)
+        private static string EncodeForStringFormat(string format)
         {
             return format.Replace("{", "{{").Replace("}", "}}");
         }

@@ -481,7 +481,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
 
             else
             {
-                DriverInfstringsUtility stringUtilities = new DriverInfstringsUtility(inf);
+                DriverInfStringsUtility stringUtilities = new DriverInfStringsUtility(inf);
                 // Tokens are resolved against every strings section, so a DriverVer made of
                 // %tokens% gives one candidate per distinct localized value. Each candidate is
                 // checked.

@@ -1281,13 +1281,13 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
         private StringCollection GetHardwareIds()
         {
             string modelDecoratedName;
-            DriverInfstringsUtility filesXml;
+            DriverInfStringsUtility filesXml;
             StringCollection hardwareIds = new StringCollection();
             XmlNodeList hardwareIdNodes = this._driverPackageXml.SelectNodes("/driverPackage/file/inf/section[@type=\"models\"]/item");
             foreach (XmlNode hwid in hardwareIdNodes)
             {
                 // String tokens are resolved against the INF that owns this models section.
-                filesXml = new DriverInfstringsUtility(hwid.ParentNode.ParentNode);
+                filesXml = new DriverInfStringsUtility(hwid.ParentNode.ParentNode);
                 // Index 0 of each model item is skipped, and only the later children are taken as
                 // hardware IDs.
                 for (int count = 1; count < hwid.ChildNodes.Count; count++)

@@ -260,11 +260,11 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
         /// Enum.TryParse also accepts numbers and comma lists, so an element named "3" or
         /// "Windows2000, Windows10" parses to combined or undefined bits instead of None.
         /// </summary>
-        private static FileProtectionOperatingSystems ConvertToFileProtectionOperatingSystems(string osstring)
+        private static FileProtectionOperatingSystems ConvertToFileProtectionOperatingSystems(string osString)
         {
             FileProtectionOperatingSystems value;
 
-            if (Enum.TryParse<FileProtectionOperatingSystems>(osstring, true, out value))
+            if (Enum.TryParse<FileProtectionOperatingSystems>(osString, true, out value))
             {
                 return value;
             }

@@ -9,7 +9,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
     /// <summary>
     /// Resolves and caches strings from the driver inf file.
     /// </summary>
-    internal sealed class DriverInfstringsUtility
+    internal sealed class DriverInfStringsUtility
     {
         #region Fields
 
@@ -22,17 +22,17 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
         /// This holds every section whose name starts with "strings", such as localized
         /// strings.0409, and the plain one too.
         /// </summary>
-        private XmlNodeList _allstringsSections;
+        private XmlNodeList _allStringsSections;
 
         #endregion
 
         #region Constructors
 
         /// <summary>
-        /// Initializes a new instance of the DriverInfstringsUtility class.
+        /// Initializes a new instance of the DriverInfStringsUtility class.
         /// </summary>
         /// <param name="infXml">The Inf file of interest</param>
-        public DriverInfstringsUtility(XmlNode infXml)
+        public DriverInfStringsUtility(XmlNode infXml)
         {
             if (infXml == null)
             {
@@ -40,7 +40,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
             }
 
             _stringsSection = infXml.SelectSingleNode("section[@name=\"strings\"]");
-            _allstringsSections = infXml.SelectNodes("section[starts-with(@name, \"strings\")]");
+            _allStringsSections = infXml.SelectNodes("section[starts-with(@name, \"strings\")]");
         }
 
         #endregion
@@ -72,9 +72,9 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
 
             // Each strings section resolves the value separately. Identical results are added only
             // once, so a value with no tokens gives one entry.
-            if (allLanguages && _allstringsSections.Count > 0)
+            if (allLanguages && _allStringsSections.Count > 0)
             {
-                foreach (XmlNode stringSection in _allstringsSections)
+                foreach (XmlNode stringSection in _allStringsSections)
                 {
                     String workingString = ResolveTokens(value, stringSection);
                     if (!stringList.Contains(workingString))
