@@ -350,10 +350,10 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
             // filter.
             XmlNodeList infNodeList = this._driverPackageXml.SelectNodes("/driverPackage/file/inf");
 
-            // Each INF runs 11 tests and the package runs 6 more. With 2 INFs the total is 2 * 11
-            // + 6 = 28 progress steps. If a test is added or removed, change this count too, or
-            // progress will stop short of or overshoot the maximum.
-            int totalSignabilityTests = (infNodeList.Count * 11) + 6; // (Number of INFs), 11 tests per INF, plus 6 driver package tests)
+            // Each INF runs DriverInfSignabilityTests.Count tests and the package runs
+            // DriverPackageSignabilityTests.Count more. If a test is added or removed, change that
+            // count too, or progress will stop short of or overshoot the maximum.
+            int totalSignabilityTests = (infNodeList.Count * DriverInfSignabilityTests.Count) + DriverPackageSignabilityTests.Count;
             this.SignabilityEvent(0, current++, totalSignabilityTests, "Testing driver package...");
             DriverPackageSignabilityTests.InfInRoot(errors, _driverPackageXml);
             this.SignabilityEvent(0, current++, totalSignabilityTests, "Testing driver package...");
