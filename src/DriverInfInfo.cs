@@ -74,8 +74,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
         public DriverInfInfo(XmlDocument driverPackageXml, XmlNode infFileNode, OperatingSystems operatingSystems)
         {
             _directorySeparatorChar = Path.DirectorySeparatorChar.ToString(CultureInfo.InvariantCulture);
-            string slash = Path.DirectorySeparatorChar.ToString(CultureInfo.InvariantCulture);
-            _multipleDirectorySeparatorChars = slash + Path.DirectorySeparatorChar.ToString(CultureInfo.InvariantCulture);
+            _multipleDirectorySeparatorChars = _directorySeparatorChar + _directorySeparatorChar;
 
             _driverInfXml = infFileNode.FirstChild;
             _operatingSystems = operatingSystems;
@@ -1859,9 +1858,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                     sdnPath,
                     sdfPath);
 
-            filePath = SimplifyPath(filePath);
-       
-            return filePath;
+            return SimplifyPath(filePath);
         }
         
         private string SimplifyPath(string path)

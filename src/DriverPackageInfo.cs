@@ -1028,8 +1028,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
             }
             // Distinct keeps the list free of repeats if two single-bit members resolve to the
             // same name.
-            var returnValue = string.Join(",", osStrList.Distinct());
-            return returnValue;
+            return string.Join(",", osStrList.Distinct());
         }
 
         private void Dispose(bool disposing)
@@ -1256,7 +1255,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
             this.SignabilityEvent(0, fileNodes.Count, fileNodes.Count, "Finished parsing INFs");
             // Save the document to processing file so that it's not expanded again after a call to SetOperatingSystem
             this._driverPackageXml.Save(this._cachePath + DriverInfsParsedFileName);
-            this._status = Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder.DriverPackageInfo.DriverPackageStatus.DriverInfsParsed;
+            this._status = DriverPackageStatus.DriverInfsParsed;
         }
 
         private void ProcessDriverInfs()
@@ -1269,8 +1268,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                 // dropped, then the file name appended.
                 this.SignabilityEvent(0, count, infNodeList.Count, "Processing INF: " + _driverPackagePath + infNodeList[count].ParentNode.Attributes["path"].Value.Substring(1) + infNodeList[count].ParentNode.Attributes["name"].Value);
                 // Each INF node is processed against the whole document and the current OS filter.
-                var dii = new DriverInfInfo(_driverPackageXml, infNodeList[count].ParentNode, _operatingSystems);
-                dii.Process();
+                new DriverInfInfo(_driverPackageXml, infNodeList[count].ParentNode, _operatingSystems).Process();
             }
             this.SignabilityEvent(0, infNodeList.Count, infNodeList.Count, "Finished processing INFs");
             // Set after every INF is processed. If processing throws, the next access retries from

@@ -99,13 +99,13 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                 {
                     OperatingSystems fileOperatingSystems = (OperatingSystems)Enum.Parse(typeof(OperatingSystems), fileNode.Attributes["operatingSystems"].Value);
 
-                    int numberOfBits = (ushort)Enum.GetValues(typeof(WindowsFileProtection.FileProtectionOperatingSystems)).Length;
+                    int numberOfBits = Enum.GetValues(typeof(WindowsFileProtection.FileProtectionOperatingSystems)).Length;
                     int max = sizeof(ushort) * 8;
                     for (ushort bitIndex = 0; (bitIndex < numberOfBits && bitIndex < max); bitIndex++)
                     {
                         if(((((ushort)fileProtectionOperatingSystems) >> bitIndex) %2 == 1))
                         {
-                            var singleFileProtectionOperatingSystem = (WindowsFileProtection.FileProtectionOperatingSystems)(ushort)(1 << bitIndex);
+                            var singleFileProtectionOperatingSystem = (WindowsFileProtection.FileProtectionOperatingSystems)(1 << bitIndex);
 
                             if(WindowsFileProtection.MatchOS(singleFileProtectionOperatingSystem, driverOperatingSystems) && ((fileOperatingSystems == OperatingSystems.None) || WindowsFileProtection.MatchOS(singleFileProtectionOperatingSystem, fileOperatingSystems)))
                             {

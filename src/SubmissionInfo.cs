@@ -424,7 +424,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
 
                     // A log without an id attribute throws NullReferenceException, which the catch
                     // below turns into a false return.
-                    logID = xmlNodeListLog[i].Attributes["id"].Value.ToString();
+                    logID = xmlNodeListLog[i].Attributes["id"].Value;
 
                     XmlNodeList xmlNodeListDriver = xmlDoc.SelectNodes("wqReady/submissionDetails/drivers/driver");
                     for (int j = 0; j < xmlNodeListDriver.Count; j++)
@@ -546,7 +546,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
         internal void CreateSubmissionPackageProgress(CabinetStatus status, object context)
         {
             // A status of zero total bytes has nothing left to pack, so it counts as done.
-            float percent = status.TotalFileBytes == 0 ? 100 : ((float)status.FileBytesProcessed / (float)status.TotalFileBytes) * 100;
+            float percent = status.TotalFileBytes == 0 ? 100 : ((float)status.FileBytesProcessed / status.TotalFileBytes) * 100;
             string message = "Creating the package: " + status.CurrentFileName + "...";
             SubmissionEventArgs e = new SubmissionEventArgs(0, 100, (int)percent, message);
             if (this.CabbingStatus != null)
@@ -973,8 +973,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                                 // Test results cannot be same if this contains same driver locales.
                                 foreach (string testResultsLocale in testResults.DriverLocales)
                                 {
-                                    bool itemAddedDriverLocalesContainsCurrentTestResultsLocale = itemAdded.DriverLocales.Contains(testResultsLocale);
-                                    if (itemAddedDriverLocalesContainsCurrentTestResultsLocale)
+                                    if (itemAdded.DriverLocales.Contains(testResultsLocale))
                                     {
                                         throw new SubmissionBuilderException(ErrorCode.DuplicateLocales, "This submission already exists.");
                                     }
