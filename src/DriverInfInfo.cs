@@ -811,14 +811,14 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
             {
                 string signatureAttributeName = signatureAttribute.Attributes["key"].Value;
                
-                foreach (XmlNode signatureGuid in signatureAttribute)
+                foreach (XmlNode signatureAttributeField in signatureAttribute)
                 {
                     // Keys with no catalog attribute mapping are ignored. For a mapped key, each
                     // field must parse as a boolean, and only true values enable the attribute.
                     if (Constants.GlobalInfAttributeToCatalogAttribute.ContainsKey(signatureAttributeName))
                     {
                         bool attributeValue;
-                        if(bool.TryParse(signatureGuid.InnerText, out attributeValue))
+                        if(bool.TryParse(signatureAttributeField.InnerText, out attributeValue))
                         {                
                             if(attributeValue)
                             {

@@ -750,10 +750,10 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
 
             // Feature set specific SignatureAttributes such as petrusted, elam or windowshello or root attributes are
             // caught if they're accidently defined in a catalog they're not supposed to be documented for (wrong feature set).
-            XmlNodeList signatureAttribute = inf.SelectNodes("section[@name]");
+            XmlNodeList namedSections = inf.SelectNodes("section[@name]");
             // Every named section is matched against the known signature-attribute section names.
             // Sections that don't match are skipped.
-            foreach (XmlNode signatureAttributeNode in signatureAttribute)
+            foreach (XmlNode signatureAttributeNode in namedSections)
             {
                 XmlAttribute sectionName = signatureAttributeNode.Attributes["name"];
                 if (sectionName == null)
@@ -792,10 +792,10 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                     // This flag is true when any Windows 7 or later OS is present. In that case
                     // only "1300" is accepted, and otherwise "1200" or "1300" is accepted. The
                     // comparison is ordinal, so " 1300" with a space fails.
-                    Boolean submissionOsSupportsWindows10 = OSUtility.ContainsAny(operatingSystems, OperatingSystems.AllWindows7AndAbove);
+                    Boolean submissionOsSupportsWindows7 = OSUtility.ContainsAny(operatingSystems, OperatingSystems.AllWindows7AndAbove);
 
                     // DRMLEVEL 1300 is required on Windows 7 onwards, 1200 or 1300 is accepted below.
-                    if ((string.Equals(drmLevel, "1300") && submissionOsSupportsWindows10) || ((string.Equals(drmLevel, "1200") || string.Equals(drmLevel, "1300")) && (!submissionOsSupportsWindows10)))
+                    if ((string.Equals(drmLevel, "1300") && submissionOsSupportsWindows7) || ((string.Equals(drmLevel, "1200") || string.Equals(drmLevel, "1300")) && (!submissionOsSupportsWindows7)))
                     {
 
                         // all good

@@ -826,10 +826,10 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
             return bitsSet == 1;
         }
 
-        private static void AppendDriverPackageXmlAttributes(XmlDocument _driverPackageXml, Collection<CatalogAttributeInfo> globalAttributes, Collection<CatalogAttributeInfo> fileAttributes, ListDictionary fileNameToFileAttributes)
+        private static void AppendDriverPackageXmlAttributes(XmlDocument driverPackageXml, Collection<CatalogAttributeInfo> globalAttributes, Collection<CatalogAttributeInfo> fileAttributes, ListDictionary fileNameToFileAttributes)
         {
             // The INF catalog node must exist. Its Attributes are read without a null check.
-            var infCatalogNode = _driverPackageXml.FirstChild.SelectSingleNode(Constants.XPathInfCatalogNode);
+            var infCatalogNode = driverPackageXml.FirstChild.SelectSingleNode(Constants.XPathInfCatalogNode);
 
             foreach (var infGlobalAttributeMap in Constants.GlobalInfAttributeToCatalogAttribute)
             {
@@ -842,7 +842,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                 }
             }
 
-            foreach (XmlNode fileNode in _driverPackageXml.SelectNodes("/driverPackage/file"))
+            foreach (XmlNode fileNode in driverPackageXml.SelectNodes("/driverPackage/file"))
             {
                 var infAttribute = fileNode.Attributes["signatureAttribute"];
                 if (infAttribute != null && !string.IsNullOrEmpty(infAttribute.Value))

@@ -153,7 +153,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
         /// <param name="driverPackage">the driver package to run this test against.</param>
         internal static void ValidateSignatureAttributeCombinations(List<string> errors, XmlNode driverPackage)
         {
-            var driverotherSignatures = SignatureAttributes.None;
+            var driverSignatureAttributes = SignatureAttributes.None;
             var sections = driverPackage.SelectNodes("/driverPackage/file/inf/section[@name]");
 
             foreach (XmlNode section in sections)
@@ -170,11 +170,11 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                     {
                         continue;
                     }
-                    driverotherSignatures = driverotherSignatures | nameToAttribute.Attr;
+                    driverSignatureAttributes = driverSignatureAttributes | nameToAttribute.Attr;
                 }
             }
             
-            if(!Constants.ValidAttributeCombinations.Contains(driverotherSignatures))
+            if(!Constants.ValidAttributeCombinations.Contains(driverSignatureAttributes))
             {
                 errors.Add($"Incorrect signature request. There exists an incompatitible combination of signature attributes. Allowable combinations include {{PETrust+DRM, PETrust, DRM, HalExt, Elam}}");
             }

@@ -824,7 +824,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
 
         private Collection<TestResultsInfo> SplitSystemTestResults()
         {
-            Collection<TestResultsInfo> TestResults = new Collection<TestResultsInfo>();
+            Collection<TestResultsInfo> splitTestResults = new Collection<TestResultsInfo>();
 
             foreach (TestResultsInfo tr in _items)
             {
@@ -834,16 +834,16 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                     // (Consumer)", so a combined entry clashes with either single one.
                     string subcategoryWithoutBizCons = tr.Subcategory.Replace("(Business and Consumer)", string.Empty).Trim();
 
-                    TestResults.Add(new TestResultsInfo(tr.Version, tr.OperatingSystem, tr.Category, subcategoryWithoutBizCons + " (Business)", tr.QualificationLevel, true, tr.Path));
-                    TestResults.Add(new TestResultsInfo(tr.Version, tr.OperatingSystem, tr.Category, subcategoryWithoutBizCons + " (Consumer)", tr.QualificationLevel, true, tr.Path));
+                    splitTestResults.Add(new TestResultsInfo(tr.Version, tr.OperatingSystem, tr.Category, subcategoryWithoutBizCons + " (Business)", tr.QualificationLevel, true, tr.Path));
+                    splitTestResults.Add(new TestResultsInfo(tr.Version, tr.OperatingSystem, tr.Category, subcategoryWithoutBizCons + " (Consumer)", tr.QualificationLevel, true, tr.Path));
                 }
                 else
                 {
-                    TestResults.Add(tr);
+                    splitTestResults.Add(tr);
                 }
             }
 
-            return TestResults;
+            return splitTestResults;
         }
 
         private void CheckIfSystemsAddIsPossible(TestResultsInfo testResults)
@@ -1353,7 +1353,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                 //// Main loop where logs and drivers are written.
                 for (int i = 0; i < _items.Count; i++)
                 {
-                    XmlNode wq2Node = null;
+                    XmlNode logNode = null;
 
                     int logId = i;
 
@@ -1372,7 +1372,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                                 // one test log appears once in the manifest however many driver
                                 // packages refer to it. The id is the earlier index formatted as
                                 // three digits, e.g. index 2 gives "002".
-                                wq2Node = xmlDoc.SelectSingleNode(string.Format(CultureInfo.InvariantCulture, "/wqReady/submissionDetails/logs/log[@id='{0:d3}']", j));
+                                logNode = xmlDoc.SelectSingleNode(string.Format(CultureInfo.InvariantCulture, "/wqReady/submissionDetails/logs/log[@id='{0:d3}']", j));
                                 logId = j;
                                 break;
                             }
@@ -1384,7 +1384,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                     if (_items[i].IsInbox == false)
                     {
                         XmlNode driverNode = null;
-                        XmlNode wq3Node = null;
+                        XmlNode driverLogsNode = null;
                         int driverId = i;
 
                         isInbox = false;
@@ -1402,7 +1402,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                                     {
                                         string selectString = string.Format(CultureInfo.InvariantCulture, "/wqReady/submissionDetails/drivers/driver[@id='{0:d3}']", j);
                                         driverNode = xmlDoc.SelectSingleNode(selectString);
-                                        wq3Node = xmlDoc.SelectSingleNode(selectString + "/logs");
+                                        driverLogsNode = xmlDoc.SelectSingleNode(selectString + "/logs");
                                     }
                                     else
                                     {
@@ -1532,51 +1532,51 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                                 driverNode.AppendChild(childNode);
                             }
                                                   
-                            wq3Node = xmlDoc.CreateElement("logs");
-                            driverNode.AppendChild(wq3Node);
+                            driverLogsNode = xmlDoc.CreateElement("logs");
+                            driverNode.AppendChild(driverLogsNode);
 
                             driversNode.AppendChild(driverNode);
                         }
 
-                        // wq3Node is either the logs child of a reused driver node or the one just
-                        // created, so every non-inbox entry links its logId to exactly one driver
-                        // node.
+                        // driverLogsNode is either the logs child of a reused driver node or the one
+                        // just created, so every non-inbox entry links its logId to exactly one
+                        // driver node.
                         childNode = xmlDoc.CreateElement("logId");
                         childNode.InnerText = string.Format(CultureInfo.InvariantCulture, "{0:d3}", logId);
-                        wq3Node.AppendChild(childNode);
+                        driverLogsNode.AppendChild(childNode);
                     }
 
-                    if (wq2Node == null)
+                    if (logNode == null)
                     {
-                        wq2Node = xmlDoc.CreateElement("log");
+                        logNode = xmlDoc.CreateElement("log");
                         idAttribute = xmlDoc.CreateAttribute("id");
                         idAttribute.Value = string.Format(CultureInfo.InvariantCulture, "{0:d3}", logId);                        
-                        wq2Node.Attributes.SetNamedItem(idAttribute);
+                        logNode.Attributes.SetNamedItem(idAttribute);
 
                         if (_items[i].Path != null)
                         {
                             childNode = xmlDoc.CreateElement("path");
                             childNode.InnerText = _items[i].Path;
-                            wq2Node.AppendChild(childNode);
+                            logNode.AppendChild(childNode);
                         }
 
                         childNode = xmlDoc.CreateElement("operatingSystem");
                         childNode.InnerText = _items[i].OperatingSystem;
-                        wq2Node.AppendChild(childNode);
+                        logNode.AppendChild(childNode);
 
                         childNode = xmlDoc.CreateElement("category");
                         childNode.InnerText = _items[i].Category;
-                        wq2Node.AppendChild(childNode);
+                        logNode.AppendChild(childNode);
 
                         childNode = xmlDoc.CreateElement("subcategory");
                         childNode.InnerText = _items[i].Subcategory;
-                        wq2Node.AppendChild(childNode);
+                        logNode.AppendChild(childNode);
 
                         childNode = xmlDoc.CreateElement("qualificationLevel");
                         childNode.InnerText = _items[i].QualificationLevel;
-                        wq2Node.AppendChild(childNode);
+                        logNode.AppendChild(childNode);
 
-                        logsNode.AppendChild(wq2Node);
+                        logsNode.AppendChild(logNode);
                     }
                 }
                 
@@ -1677,10 +1677,10 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
 
         private Dictionary<string, OSQualificationLevel> GetOSQualificationLevels(Dictionary<string, DriverPackageSignabilityTestResults> downLevelSignabilityResultsDict)
         {
-            Dictionary<string, OSQualificationLevel> osQualificationLeveList = new Dictionary<string, OSQualificationLevel>();            
+            Dictionary<string, OSQualificationLevel> osQualificationLevelList = new Dictionary<string, OSQualificationLevel>();            
             Dictionary<string, int> qualLevelLookupTable = null;
             OSQualificationLevel osQualLevel;
-            OperatingSystems downLeveSignabilityTargetOSes;
+            OperatingSystems downLevelSignabilityTargetOSes;
 
             foreach (TestResultsInfo tr in _items)
             {
@@ -1688,9 +1688,9 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                 // in Constants.QualificationLevels. Systems entries on Vista keep the lower index
                 // and all others keep the higher one. For example, indexes 1 and 3 merge to 1 for
                 // Systems on Vista and to 3 otherwise.
-                if (osQualificationLeveList.ContainsKey(tr.OperatingSystem))
+                if (osQualificationLevelList.ContainsKey(tr.OperatingSystem))
                 {
-                    osQualLevel = osQualificationLeveList[tr.OperatingSystem];
+                    osQualLevel = osQualificationLevelList[tr.OperatingSystem];
                     if (!string.Equals(tr.QualificationLevel, osQualLevel.QualLevel, StringComparison.Ordinal))
                     {
                         if (qualLevelLookupTable == null)
@@ -1701,19 +1701,19 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                             qualLevelLookupTable = GetQualLevelLookupTable();
                         }
 
-                        int newQualLevelAfterComparingWithOldQualLevel = qualLevelLookupTable[tr.QualificationLevel];
+                        int newQualLevel = qualLevelLookupTable[tr.QualificationLevel];
                         int oldQualLevel = qualLevelLookupTable[osQualLevel.QualLevel];
 
                         if (tr.IsCategoryEqualTo("Systems") && tr.IsOperatingSystemVista)
                         {
-                            if (newQualLevelAfterComparingWithOldQualLevel < oldQualLevel)
+                            if (newQualLevel < oldQualLevel)
                             {
                                 osQualLevel.QualLevel = tr.QualificationLevel;
                             }
                         }
                         else
                         {
-                            if (newQualLevelAfterComparingWithOldQualLevel > oldQualLevel)
+                            if (newQualLevel > oldQualLevel)
                             {
                                 osQualLevel.QualLevel = tr.QualificationLevel;
                             }
@@ -1722,53 +1722,53 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                 }
                 else
                 {
-                    osQualificationLeveList[tr.OperatingSystem] = new OSQualificationLevel(tr.QualificationLevel, false);
+                    osQualificationLevelList[tr.OperatingSystem] = new OSQualificationLevel(tr.QualificationLevel, false);
                 }
             }
 
             //// Derive 'Windows Server 2008 x64' and 'Windows Server 2008 ia64' entries from 'Windows Server 2008 Release 2 x64' and 'Windows Server 2008 Release 2 IA64'
             if (_items[0].IsCategoryEqualTo("Systems") && _items[0].IsSubcategoryEqualTo("Server"))
             {
-                if (osQualificationLeveList.ContainsKey("Windows Server 2008 Release 2 x64"))
+                if (osQualificationLevelList.ContainsKey("Windows Server 2008 Release 2 x64"))
                 {
-                    osQualLevel = osQualificationLeveList["Windows Server 2008 Release 2 x64"];
-                    osQualificationLeveList["Windows Server 2008 x64"] = new OSQualificationLevel(osQualLevel.QualLevel, osQualLevel.IsDownLevel);
+                    osQualLevel = osQualificationLevelList["Windows Server 2008 Release 2 x64"];
+                    osQualificationLevelList["Windows Server 2008 x64"] = new OSQualificationLevel(osQualLevel.QualLevel, osQualLevel.IsDownLevel);
                 }
 
-                if (osQualificationLeveList.ContainsKey("Windows Server 2008 Release 2 IA64"))
+                if (osQualificationLevelList.ContainsKey("Windows Server 2008 Release 2 IA64"))
                 {
-                    osQualLevel = osQualificationLeveList["Windows Server 2008 Release 2 IA64"];
-                    osQualificationLeveList["Windows Server 2008 ia64"] = new OSQualificationLevel(osQualLevel.QualLevel, osQualLevel.IsDownLevel);
+                    osQualLevel = osQualificationLevelList["Windows Server 2008 Release 2 IA64"];
+                    osQualificationLevelList["Windows Server 2008 ia64"] = new OSQualificationLevel(osQualLevel.QualLevel, osQualLevel.IsDownLevel);
                 }                
             }
             
-            downLeveSignabilityTargetOSes = OperatingSystems.None;
+            downLevelSignabilityTargetOSes = OperatingSystems.None;
 
             // OSesPassed is combined across all driver packages, so one package that passes a
             // down-level OS is enough to add that OS's entry.
             foreach (DriverPackageSignabilityTestResults signabilityTestResults in downLevelSignabilityResultsDict.Values)
             {
-                downLeveSignabilityTargetOSes |= signabilityTestResults.OSesPassed;
+                downLevelSignabilityTargetOSes |= signabilityTestResults.OSesPassed;
             }
 
-            if (OSUtility.Contains(downLeveSignabilityTargetOSes, OperatingSystems.Windows2000))
+            if (OSUtility.Contains(downLevelSignabilityTargetOSes, OperatingSystems.Windows2000))
             {
                 // Down-level entries always use the first qualification level and are marked
                 // isDownLevel=true, which separates them from OSes that were actually tested.
-                osQualificationLeveList["Windows 2000"] = new OSQualificationLevel(Constants.QualificationLevels[0], true);
+                osQualificationLevelList["Windows 2000"] = new OSQualificationLevel(Constants.QualificationLevels[0], true);
             }
 
-            if (OSUtility.Contains(downLeveSignabilityTargetOSes, OperatingSystems.WindowsXPX86))
+            if (OSUtility.Contains(downLevelSignabilityTargetOSes, OperatingSystems.WindowsXPX86))
             {
-                osQualificationLeveList["Windows XP"] = new OSQualificationLevel(Constants.QualificationLevels[0], true);
+                osQualificationLevelList["Windows XP"] = new OSQualificationLevel(Constants.QualificationLevels[0], true);
             }
 
-            if (OSUtility.Contains(downLeveSignabilityTargetOSes, OperatingSystems.WindowsXPX64))
+            if (OSUtility.Contains(downLevelSignabilityTargetOSes, OperatingSystems.WindowsXPX64))
             {
-                osQualificationLeveList["Windows XP x64"] = new OSQualificationLevel(Constants.QualificationLevels[0], true);
+                osQualificationLevelList["Windows XP x64"] = new OSQualificationLevel(Constants.QualificationLevels[0], true);
             }
 
-            return osQualificationLeveList;
+            return osQualificationLevelList;
         }
 
         private void TestSignabilityIfNecessary(DriverPackageSignabilityTestResults signabilityTestResults, DriverPackageInfo driverPackage, OperatingSystems osOverride)

@@ -901,12 +901,12 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
         /// <exception cref="SubmissionBuilderException">Thrown if there were issues trying to parse a DTM version</exception>
         private void SetVersion(string version, string path, bool throwErrorOnOldKitVersion)
         {
-            Version DTMVersion;         // literal version number of the current DTM
+            Version dtmVersionNumber;         // literal version number of the current DTM
             try
             {
                 // Version(string) needs two to four numeric parts; anything else, including a
                 // single number like "1", throws and is reported as a corrupt package.
-                DTMVersion = new Version(version);
+                dtmVersionNumber = new Version(version);
             }
             catch (Exception e)
             {
@@ -914,12 +914,12 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
             }
 
             // For example, 1.6.8318.0 and 1.6.9000.0 fall in range, while 1.6.8317.0 is below it.
-            if (DTMVersion >= v16minInc && DTMVersion < v16max)
+            if (dtmVersionNumber >= v16minInc && dtmVersionNumber < v16max)
             {
                 _dtmVersion = KnownDTMVersion.Version16;
             }
             // DTM versions 1.5 and lower and :previews will be out of the range and will appropriately throw an error.
-            else if (DTMVersion >= v16max || (DTMVersion < v16minInc && throwErrorOnOldKitVersion == true))
+            else if (dtmVersionNumber >= v16max || (dtmVersionNumber < v16minInc && throwErrorOnOldKitVersion == true))
             {
                 throw new SubmissionBuilderException(ErrorCode.OldDtmBuild, "DTM Version is invalid");
             }

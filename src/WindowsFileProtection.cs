@@ -191,12 +191,12 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
         {
             Dictionary<string, FileProtectionOperatingSystems> windowsProtectedFilesTable =
                 new Dictionary<string, FileProtectionOperatingSystems>(StringComparer.OrdinalIgnoreCase);
-            string sha1hashvalue;
+            string sha1HashValue;
             XmlDocument document;
 
             try
             {
-                sha1hashvalue = Utility.GetSha1FileHash(DataFilePath);
+                sha1HashValue = Utility.GetSha1FileHash(DataFilePath);
             }
             catch (Exception ex)
             {
@@ -204,7 +204,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
             }
 
             // Case-sensitive ordinal string comparison with the constant above.
-            if (sha1hashvalue != DataFileExpectedSha1HashValue)
+            if (sha1HashValue != DataFileExpectedSha1HashValue)
             {
                 throw new WindowsFileProtectionDataFileIntegrityException();
             }
