@@ -790,10 +790,9 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
         /// <returns>returns the subcategory to be saved in the Catalog</returns>
         internal string GetSystemsSubcategory()
         {
-            // "(Business and Consumer)" has to be removed as a whole before the shorter markers
-            // can split it. As written, the shorter ones go first, so "X (Business and Consumer)"
-            // comes out as "X (Business and Consumer)" unchanged, while "X (Business)" becomes
-            // "X".
+            // "(Business and Consumer)" holds neither shorter marker, so the order of the
+            // replacements does not matter: "X (Business)", "X (Consumer)" and
+            // "X (Business and Consumer)" all become "X".
             string tempSubc = _subcategory.Replace("(Business)", string.Empty);
             tempSubc = tempSubc.Replace("(Consumer)", string.Empty);
             tempSubc = tempSubc.Replace("(Business and Consumer)", string.Empty);
