@@ -1279,13 +1279,13 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
         private StringCollection GetHardwareIds()
         {
             string modelDecoratedName;
-            DriverInfStringsUtility filesXml;
+            DriverInfStringsUtility stringsUtility;
             StringCollection hardwareIds = new StringCollection();
             XmlNodeList hardwareIdNodes = this._driverPackageXml.SelectNodes("/driverPackage/file/inf/section[@type=\"models\"]/item");
             foreach (XmlNode hwid in hardwareIdNodes)
             {
                 // String tokens are resolved against the INF that owns this models section.
-                filesXml = new DriverInfStringsUtility(hwid.ParentNode.ParentNode);
+                stringsUtility = new DriverInfStringsUtility(hwid.ParentNode.ParentNode);
                 // Index 0 of each model item is skipped, and only the later children are taken as
                 // hardware IDs.
                 for (int count = 1; count < hwid.ChildNodes.Count; count++)
@@ -1293,7 +1293,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                     // Asterisks are removed before the string tokens are resolved, so a resolved
                     // token that contains "*" keeps it.
                     modelDecoratedName = hwid.ChildNodes[count].InnerText.Replace("*", string.Empty);
-                    modelDecoratedName = filesXml.ResolveTokens(modelDecoratedName);
+                    modelDecoratedName = stringsUtility.ResolveTokens(modelDecoratedName);
 
                     // StringCollection.Contains compares case-sensitively, so IDs differing only
                     // in case are both kept.
